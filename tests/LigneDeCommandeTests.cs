@@ -75,7 +75,7 @@ namespace Octopus.Tests
         }
 
         [Theory]
-        [InlineData("LTS", "n'est pas publie")]
+        [InlineData("pilot", "n'est pas publie")]
         [InlineData("development", "octopus-core-4.3.2.zip est arrive altere")]
         public void UnCanalAbsentOuAltereArreteLInstallation(string canal, string message)
         {
