@@ -61,20 +61,20 @@ namespace Octopus.Tests
         }
 
         /// <summary>
-        /// Repond, depuis le test, aux boites modales que la fenetre ouvre : chaque titre vu est note,
-        /// puis la boite est acceptee par repondre.
+        /// Repond, depuis le test, aux boites modales que la fenetre ouvre : chaque boite vue est
+        /// notee, puis repondre la ferme.
         /// </summary>
-        private static List<string> RepondreAuxBoites(Form principale, Action<Form> repondre)
+        private static List<Form> RepondreAuxBoites(Form principale, Action<Form> repondre)
         {
-            List<string> vues = new List<string>();
+            List<Form> vues = new List<Form>();
             System.Windows.Forms.Timer minuterie = new System.Windows.Forms.Timer();
             minuterie.Interval = 100;
             minuterie.Tick += delegate
             {
                 foreach (Form boite in Application.OpenForms.Cast<Form>().ToArray())
                 {
-                    if (boite == principale || !boite.Visible || vues.Contains(boite.Text + "#" + boite.GetHashCode())) continue;
-                    vues.Add(boite.Text + "#" + boite.GetHashCode());
+                    if (boite == principale || !boite.Visible || vues.Contains(boite)) continue;
+                    vues.Add(boite);
                     repondre(boite);
                 }
             };
@@ -134,10 +134,10 @@ namespace Octopus.Tests
                 Button installer = Champ<Button>(f, "_installer");
                 TextBox journal = Champ<TextBox>(f, "_journal");
                 Label etat = Champ<Label>(f, "_etat");
-                List<string> boites = RepondreAuxBoites(f, b => b.Close());
+                List<Form> boites = RepondreAuxBoites(f, b => b.Close());
                 installer.PerformClick();
                 Attendre(() => boites.Count == 1);
-                Assert.StartsWith("Renseignements manquants#", boites[0]);
+                Assert.Equal("Renseignements manquants", boites[0].Text);
                 Assert.Equal("", journal.Text);
 
                 Champ<TextBox>(f, "_clientId").Text = "OCT-CLI-0042";
@@ -147,7 +147,7 @@ namespace Octopus.Tests
                 Attendre(() => installer.Enabled);
 
                 Assert.Equal("Site installe.", etat.Text);
-                Assert.Equal(1, boites.Count);
+                Assert.Single(boites);
                 Assert.Contains("agent : install", journal.Text);
                 Assert.Contains("  DbPassword = (5 caracteres)", journal.Text);
                 Assert.Equal(100, Champ<ProgressBar>(f, "_barre").Value);
@@ -187,7 +187,7 @@ namespace Octopus.Tests
                 Champ<CheckBox>(f, "_fichiers").Checked = true;
                 Champ<CheckBox>(f, "_base").Checked = true;
                 Champ<TextBox>(f, "_dbMdp").Text = "secret";
-                List<string> boites = RepondreAuxBoites(f, b =>
+                List<Form> boites = RepondreAuxBoites(f, b =>
                 {
                     TextBox nom = b.Controls.OfType<TextBox>().FirstOrDefault();
                     if (nom == null) { b.Close(); return; }
@@ -204,7 +204,7 @@ namespace Octopus.Tests
                 Assert.Contains("  DbAdminUser = root", journal.Text);
                 Assert.Contains("  DbAdminPassword = (6 caracteres)", journal.Text);
                 Assert.False(Champ<Button>(f, "_retirer").Enabled);
-                Assert.StartsWith("Confirmer la suppression de la base#", boites[0]);
+                Assert.Equal("Confirmer la suppression de la base", boites[0].Text);
             });
             Assert.False(Directory.Exists(site));
             Assert.False(File.Exists(Path.Combine(Outils.Octopus, "site.json")));
