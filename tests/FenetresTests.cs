@@ -139,6 +139,7 @@ namespace Octopus.Tests
                 Attendre(() => boites.Count == 1);
                 Assert.Equal("Renseignements manquants", boites[0].Text);
                 Assert.Equal("", journal.Text);
+                Assert.Equal("", etat.Text);
 
                 Champ<TextBox>(f, "_clientId").Text = "OCT-CLI-0042";
                 Champ<TextBox>(f, "_dbMdp").Text = "base1";
