@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -21,9 +22,7 @@ namespace Octopus.Tests
 
         private Sortie EnLigne(string stdin, params string[] arguments)
         {
-            string[] tous = new string[arguments.Length + 5];
-            new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url }.CopyTo(tous, 0);
-            arguments.CopyTo(tous, 5);
+            string[] tous = new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url }.Concat(arguments).ToArray();
             return Outils.Installeur(stdin == null ? null : Encoding.UTF8.GetBytes(stdin), tous);
         }
 
@@ -147,7 +146,6 @@ namespace Octopus.Tests
         public void LesMotsDePasseArriventParLEntreeStandard()
         {
             Sortie trois = EnLigne("\uFEFFbase1\nracine12\nadmé\n", "/noclientcheck", "/path", Site, "/createdb", "/passwords-stdin");
-            Outils.Nettoyer(Site);
             Sortie un = EnLigne("base1\n", "/noclientcheck", "/path", Site, "/dbpassword-stdin");
 
             Assert.True(trois.Code == 0, trois.Texte);
