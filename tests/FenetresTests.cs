@@ -144,6 +144,7 @@ namespace Octopus.Tests
                 Champ<TextBox>(f, "_clientId").Text = "OCT-CLI-0042";
                 Champ<TextBox>(f, "_dbMdp").Text = "base1";
                 Champ<TextBox>(f, "_dbAdminMdp").Text = "racine12";
+                Champ<TextBox>(f, "_adminMdp").Text = Champ<TextBox>(f, "_adminMdp2").Text = "admin-1234";
                 installer.PerformClick();
                 Attendre(() => installer.Enabled);
 

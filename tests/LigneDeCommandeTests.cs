@@ -22,7 +22,7 @@ namespace Octopus.Tests
 
         private Sortie EnLigne(string stdin, params string[] arguments)
         {
-            string[] tous = new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url }.Concat(arguments).ToArray();
+            string[] tous = new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url, "/adminpassword", "admin-1234" }.Concat(arguments).ToArray();
             return Outils.Installeur(stdin == null ? null : Encoding.UTF8.GetBytes(stdin), tous);
         }
 
@@ -102,7 +102,7 @@ namespace Octopus.Tests
         {
             string paquet = PaquetHorsLigne(Path.Combine(_temp, "paquet"), true);
 
-            Sortie s = Outils.Installeur(null, "/silent", "/package", paquet, "/path", Site);
+            Sortie s = Outils.Installeur(null, "/silent", "/package", paquet, "/path", Site, "/adminpassword", "admin-1234");
 
             Assert.True(s.Code == 0, s.Texte);
             Assert.Contains("le client n'est pas verifie", s.Texte);
@@ -117,8 +117,8 @@ namespace Octopus.Tests
             File.WriteAllText(altere + ".sha256", new string('0', 64) + "  octopus-core-4.3.2.zip\n");
             string seul = PaquetHorsLigne(Path.Combine(_temp, "seul"), false);
 
-            Sortie a = Outils.Installeur(null, "/silent", "/package", altere, "/path", Site);
-            Sortie b = Outils.Installeur(null, "/silent", "/package", seul, "/path", Site);
+            Sortie a = Outils.Installeur(null, "/silent", "/package", altere, "/path", Site, "/adminpassword", "admin-1234");
+            Sortie b = Outils.Installeur(null, "/silent", "/package", seul, "/path", Site, "/adminpassword", "admin-1234");
 
             Assert.Equal(1, a.Code);
             Assert.Contains("octopus-core-4.3.2.zip est altere", a.Texte);
@@ -135,7 +135,7 @@ namespace Octopus.Tests
             foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Outils.SetupExe)))
                 File.Copy(f, Path.Combine(dossier, Path.GetFileName(f)));
 
-            Sortie s = Outils.Lancer(Path.Combine(dossier, "OctopusSetup.exe"), null, "/silent", "/path", Site);
+            Sortie s = Outils.Lancer(Path.Combine(dossier, "OctopusSetup.exe"), null, "/silent", "/path", Site, "/adminpassword", "admin-1234");
 
             Assert.True(s.Code == 0, s.Texte);
             Assert.Contains("Installation hors ligne.", s.Texte);
@@ -147,6 +147,7 @@ namespace Octopus.Tests
         {
             Sortie trois = EnLigne("\uFEFFbase1\nracine12\nadmé\n", "/noclientcheck", "/path", Site, "/createdb", "/passwords-stdin");
             Sortie un = EnLigne("base1\n", "/noclientcheck", "/path", Site, "/dbpassword-stdin");
+            Sortie sans = Outils.Installeur(Encoding.UTF8.GetBytes("base1\n"), "/silent", "/registry", _serveur.Url, "/noclientcheck", "/path", Site, "/dbpassword-stdin");
 
             Assert.True(trois.Code == 0, trois.Texte);
             Assert.Contains("  DbPassword = (5 caracteres)", trois.Texte);
@@ -154,7 +155,9 @@ namespace Octopus.Tests
             Assert.Contains("  AdminPassword = (4 caracteres)", trois.Texte);
             Assert.True(un.Code == 0, un.Texte);
             Assert.Contains("  DbPassword = (5 caracteres)", un.Texte);
-            Assert.Contains("  AdminPassword = (9 caracteres)", un.Texte);
+            Assert.Equal(1, sans.Code);
+            Assert.Contains("ERREUR : L'administrateur a besoin d'un mot de passe", sans.Texte);
+            Assert.DoesNotContain("agent :", sans.Texte);
         }
     }
 }

@@ -123,6 +123,9 @@ namespace Octopus.Setup
             Deux(out _clientId, "Identifiant client", "OCT-CLI-0042", out _siteId, "Identifiant du site", "SITE-CASA-01", ref y);
             _organisation = Un("Nom de l'organisation", "Hotel ABC", ref y);
             _clientId.Leave += delegate { InterrogerLeClient(); };
+            // Une saisie de l'opérateur rend le champ sien : Remplir ne l'écrase plus.
+            _organisation.TextChanged += delegate { _organisationAutomatique = false; };
+            _siteId.TextChanged += delegate { _siteAutomatique = false; };
 
             // Un préfixe https:// pré-rempli ; le clic remet le curseur à la fin pour ne pas avoir à
             // sélectionner.
@@ -190,7 +193,7 @@ namespace Octopus.Setup
             Controls.Add(note2);
             y += 14;
             Label avert = new Label();
-            avert.Text = "Mot de passe d'usine, identique dans chaque installeur : a changer avant d'ouvrir le site.";
+            avert.Text = "Aucun mot de passe par defaut : choisissez ici celui qui ouvrira le site.";
             avert.ForeColor = Accent;
             avert.SetBounds(Marge, y - 6, Largeur, 16);
             Controls.Add(avert);
@@ -375,9 +378,9 @@ namespace Octopus.Setup
         private static bool Remplir(TextBox champ, string valeur, ref bool automatique)
         {
             if (string.IsNullOrEmpty(valeur)) return false;
-            // Overwrites only an empty field or one this method filled earlier. Once the operator
-            // types in a field, its flag stays as is until the next fill, so a later lookup for
-            // another client may still replace text that was first filled automatically.
+            // Overwrites only an empty field or one this method filled earlier and nobody has
+            // edited since: typing in a field clears its flag. The flag is set after the text,
+            // whose own change clears it.
             if (champ.Text.Trim().Length > 0 && !automatique) return false; // saisi : c'est le choix de l'opérateur
             champ.Text = valeur;
             automatique = true;

@@ -37,7 +37,7 @@ namespace Octopus.Setup
         public string AdminPrenom = "Admin";
         public string AdminNom = "Octopus";
         public string AdminEmail = "admin@vendor.example";
-        public string AdminMotDePasse = "123456789";
+        public string AdminMotDePasse = "";
 
         // Paquet local : installation hors ligne.
         public string PaquetLocal = "";

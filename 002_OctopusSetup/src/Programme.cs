@@ -220,14 +220,6 @@ namespace Octopus.Setup
             // password was read from standard input.
             AttachConsole(-1);
             StreamWriter journal = null;
-            if (!string.IsNullOrEmpty(r.Journal))
-            {
-                // The log file is overwritten, not appended to, so each run starts a fresh log.
-                journal = new StreamWriter(r.Journal, false, System.Text.Encoding.UTF8);
-                // Every line is flushed at once, so the log stays complete up to the last step
-                // even if the process is killed.
-                journal.AutoFlush = true;
-            }
             // Each message goes to the console and, when a log file is open, to the file as well,
             // in that order.
             Action<string> echo = delegate (string l)
@@ -238,6 +230,20 @@ namespace Octopus.Setup
 
             try
             {
+                if (!string.IsNullOrEmpty(r.Journal))
+                {
+                    // The log file is overwritten, not appended to, so each run starts a fresh log.
+                    // A log that cannot be opened ends the run below like any other error.
+                    journal = new StreamWriter(r.Journal, false, System.Text.Encoding.UTF8);
+                    // Every line is flushed at once, so the log stays complete up to the last step
+                    // even if the process is killed.
+                    journal.AutoFlush = true;
+                }
+                // Comme la fenetre : pas de compte administrateur sans mot de passe.
+                if (!string.IsNullOrEmpty(r.AdminEmail) && string.IsNullOrEmpty(r.AdminMotDePasse))
+                {
+                    throw new InvalidOperationException("L'administrateur a besoin d'un mot de passe : troisieme ligne de /passwords-stdin, ou /adminpassword.");
+                }
                 // Progress reports are discarded in silent mode; only the text messages are shown.
                 var installeur = new Installeur(r, echo, delegate (int n) { });
                 return installeur.Executer();
