@@ -200,7 +200,7 @@ namespace Octopus.Tests
                 TextBox journal = Champ<TextBox>(f, "_journal");
                 Attendre(() => journal.Text.Contains("site retire."));
 
-                Assert.Contains("OCTOPUS a ete retire de cette machine.", journal.Text);
+                Assert.EndsWith("site retire.\r\n\r\nOCTOPUS a ete retire de cette machine.\r\n", journal.Text);
                 Assert.Contains("  WithFiles = True", journal.Text);
                 Assert.Contains("  WithDatabase = True", journal.Text);
                 Assert.Contains("  DbAdminUser = root", journal.Text);

@@ -253,7 +253,7 @@ namespace Octopus.Uninstall
             // stays disabled and Enter cannot confirm.
             saisie.TextChanged += delegate { ok.Enabled = saisie.Text.Trim() == _etat.Base; };
             d.AcceptButton = ok; d.CancelButton = annuler;
-            return d.ShowDialog(this) == DialogResult.OK;
+            using (d) return d.ShowDialog(this) == DialogResult.OK;
         }
 
         private void Demarrer()
@@ -358,7 +358,15 @@ namespace Octopus.Uninstall
                     w.WriteLine(Hexadecimal(_dbMdp.Text));
                     w.Flush();
                 }
+                // The form's messages keep flowing while the agent runs, so the window stays
+                // alive and the lines queued by Dire show up before Demarrer writes its own. The
+                // window cannot be closed until the agent has finished.
+                FormClosingEventHandler garder = delegate (object o, FormClosingEventArgs e) { e.Cancel = true; };
+                FormClosing += garder;
+                while (!p.WaitForExit(100)) Application.DoEvents();
                 p.WaitForExit();
+                Application.DoEvents();
+                FormClosing -= garder;
                 return p.ExitCode;
             }
         }
