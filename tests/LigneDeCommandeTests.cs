@@ -13,6 +13,8 @@ namespace Octopus.Tests
     [Collection("Serveur")]
     public class LigneDeCommandeTests : IDisposable
     {
+        /// <summary>L'administrateur du site n'a pas de mot de passe par defaut : chaque installation en donne un.</summary>
+        private const string MotDePasseAdmin = "admin-1234";
         private readonly Serveur _serveur;
         private readonly string _temp = Outils.DossierTemporaire();
 
@@ -22,7 +24,7 @@ namespace Octopus.Tests
 
         private Sortie EnLigne(string stdin, params string[] arguments)
         {
-            string[] tous = new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url, "/adminpassword", "admin-1234" }.Concat(arguments).ToArray();
+            string[] tous = new[] { "/silent", "/registry", _serveur.Url, "/controlplane", _serveur.Url, "/adminpassword", MotDePasseAdmin }.Concat(arguments).ToArray();
             return Outils.Installeur(stdin == null ? null : Encoding.UTF8.GetBytes(stdin), tous);
         }
 
@@ -102,7 +104,7 @@ namespace Octopus.Tests
         {
             string paquet = PaquetHorsLigne(Path.Combine(_temp, "paquet"), true);
 
-            Sortie s = Outils.Installeur(null, "/silent", "/package", paquet, "/path", Site, "/adminpassword", "admin-1234");
+            Sortie s = Outils.Installeur(null, "/silent", "/package", paquet, "/path", Site, "/adminpassword", MotDePasseAdmin);
 
             Assert.True(s.Code == 0, s.Texte);
             Assert.Contains("le client n'est pas verifie", s.Texte);
@@ -117,8 +119,8 @@ namespace Octopus.Tests
             File.WriteAllText(altere + ".sha256", new string('0', 64) + "  octopus-core-4.3.2.zip\n");
             string seul = PaquetHorsLigne(Path.Combine(_temp, "seul"), false);
 
-            Sortie a = Outils.Installeur(null, "/silent", "/package", altere, "/path", Site, "/adminpassword", "admin-1234");
-            Sortie b = Outils.Installeur(null, "/silent", "/package", seul, "/path", Site, "/adminpassword", "admin-1234");
+            Sortie a = Outils.Installeur(null, "/silent", "/package", altere, "/path", Site, "/adminpassword", MotDePasseAdmin);
+            Sortie b = Outils.Installeur(null, "/silent", "/package", seul, "/path", Site, "/adminpassword", MotDePasseAdmin);
 
             Assert.Equal(1, a.Code);
             Assert.Contains("octopus-core-4.3.2.zip est altere", a.Texte);
@@ -135,7 +137,7 @@ namespace Octopus.Tests
             foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Outils.SetupExe)))
                 File.Copy(f, Path.Combine(dossier, Path.GetFileName(f)));
 
-            Sortie s = Outils.Lancer(Path.Combine(dossier, "OctopusSetup.exe"), null, "/silent", "/path", Site, "/adminpassword", "admin-1234");
+            Sortie s = Outils.Lancer(Path.Combine(dossier, "OctopusSetup.exe"), null, "/silent", "/path", Site, "/adminpassword", MotDePasseAdmin);
 
             Assert.True(s.Code == 0, s.Texte);
             Assert.Contains("Installation hors ligne.", s.Texte);
