@@ -22,8 +22,8 @@ namespace Octopus.Tests
     {
         /// <summary>Racine du depot : tests/bin/&lt;config&gt;/net48 est quatre niveaux plus bas.</summary>
         public static readonly string Racine = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        public static readonly string SetupExe = Construit("002_OctopusSetup", "OctopusSetup.exe");
-        public static readonly string DesinstalleurExe = Construit("001_OctopusUninstall", "OctopusUninstall.exe");
+        public static readonly string SetupExe = Construit("OctopusSetup", "OctopusSetup.exe");
+        public static readonly string DesinstalleurExe = Construit("OctopusUninstall", "OctopusUninstall.exe");
         public static readonly string Octopus = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OCTOPUS");
         /// <summary>Le paquet et l'agent que sert stubs/registre.sh.</summary>
         public static readonly string Registre = Path.Combine(Racine, "stubs", "registre");
