@@ -99,7 +99,7 @@ namespace Octopus.Setup
             sous.SetBounds(Marge + 2, y + 28, 220, 15);
             Controls.Add(sous);
             Label version = new Label();
-            version.Text = "Installeur 4.3.2";
+            version.Text = "Installeur " + Programme.Version;
             version.ForeColor = Attenue;
             version.TextAlign = ContentAlignment.TopRight;
             version.SetBounds(Marge + Largeur - 240, y + 4, 240, 18);

@@ -323,7 +323,7 @@ namespace Octopus.Setup
         private void Telecharger(string url, string destination)
         {
             var requete = (HttpWebRequest)WebRequest.Create(url);
-            requete.UserAgent = "OctopusSetup/4.3.2";
+            requete.UserAgent = "OctopusSetup/" + Programme.Version;
             requete.Timeout = 30000;
 
             using (var reponse = (HttpWebResponse)requete.GetResponse())
@@ -382,7 +382,7 @@ namespace Octopus.Setup
         internal static WebClient NouveauClient()
         {
             var client = new WebClient();
-            client.Headers["User-Agent"] = "OctopusSetup/4.3.2";
+            client.Headers["User-Agent"] = "OctopusSetup/" + Programme.Version;
             client.Encoding = Encoding.UTF8;
             return client;
         }

@@ -20,12 +20,12 @@ namespace Octopus.Setup
             //  silencieusement le support TLS 1.2 de l installeur.
             try
             {
-                // The cast value is OR'd with Tls12 so a single assignment enables both. If the
-                // runtime rejects the combination with NotSupportedException, the catch below
-                // retries with Tls12 alone.
+                // Tls13 is OR'd with Tls12 so a single assignment enables both. If the runtime
+                // rejects the combination with NotSupportedException, the catch below retries
+                // with Tls12 alone.
                 ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls12 |
-                    (SecurityProtocolType)0x00003000;
+                    SecurityProtocolType.Tls13;
             }
             catch (NotSupportedException)
             {
