@@ -414,10 +414,10 @@ namespace Octopus.Setup
         /// Only the right-hand field stretches with the window; the left one keeps a fixed column
         /// width, so the pair stays aligned with single fields above and below.
         /// </summary>
-        private void Deux(out TextBox gauche, string eg, string xg, out TextBox droite, string ed, string xd, ref int y)
+        private void Deux(out TextBox gauche, string etiquetteGauche, string exempleGauche, out TextBox droite, string etiquetteDroite, string exempleDroite, ref int y)
         {
-            gauche = Poser(eg, xg, Marge, Colonne, y);
-            droite = Poser(ed, xd, Marge + Colonne + 24, Colonne, y);
+            gauche = Poser(etiquetteGauche, exempleGauche, Marge, Colonne, y);
+            droite = Poser(etiquetteDroite, exempleDroite, Marge + Colonne + 24, Colonne, y);
             droite.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             y += 48;
         }

@@ -265,14 +265,14 @@ namespace Octopus.Setup
 
         private string RecupererEtVerifier(string nom, string travail, string empreinteAttendue)
         {
-            string serveur = Path.Combine(travail, nom);
+            string fichier = Path.Combine(travail, nom);
             string source = _r.Registre.TrimEnd('/');
 
             _dire("Telechargement de " + nom);
-            Telecharger(source + "/" + nom, serveur);
+            Telecharger(source + "/" + nom, fichier);
 
             // Either way a .sha256 file ends up beside the download, in "hash  name" form.
-            string empreinte = serveur + ".sha256";
+            string empreinte = fichier + ".sha256";
             if (string.IsNullOrEmpty(empreinteAttendue))
             {
                 Telecharger(source + "/" + nom + ".sha256", empreinte);
@@ -286,7 +286,7 @@ namespace Octopus.Setup
                     empreinteAttendue.ToLowerInvariant() + "  " + nom + Environment.NewLine, new ASCIIEncoding());
             }
 
-            string obtenue = Empreinte(serveur);
+            string obtenue = Empreinte(fichier);
             // Case is ignored, so an uppercase manifest hash still matches the lowercase computed
             // one.
             if (!string.Equals(obtenue, empreinteAttendue, StringComparison.OrdinalIgnoreCase))
@@ -298,7 +298,7 @@ namespace Octopus.Setup
 
             // A mismatch throws first, so only a verified file is ever returned.
             _dire("  verifie  " + obtenue.Substring(0, 16) + "…");
-            return serveur;
+            return fichier;
         }
 
         private void VerifierSiEmpreinteFournie(string fichier)
@@ -437,9 +437,9 @@ namespace Octopus.Setup
         {
             try
             {
-                string executable = Path.Combine(
+                string dossier = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OCTOPUS", "bin");
-                Directory.CreateDirectory(executable);
+                Directory.CreateDirectory(dossier);
 
                 var assemblage = Assembly.GetExecutingAssembly();
                 using (Stream source = assemblage.GetManifestResourceStream("octopus-uninstall.exe"))
@@ -450,12 +450,12 @@ namespace Octopus.Setup
                         // same holds for the services manager.
                         return; // installeur compilé sans le désinstalleur
                     }
-                    using (FileStream sortie = File.Create(Path.Combine(executable, "OctopusUninstall.exe")))
+                    using (FileStream sortie = File.Create(Path.Combine(dossier, "OctopusUninstall.exe")))
                     {
                         source.CopyTo(sortie);
                     }
                 }
-                _dire("[ OK ] Desinstalleur depose dans " + executable);
+                _dire("[ OK ] Desinstalleur depose dans " + dossier);
             }
             catch (Exception e)
             {
@@ -467,9 +467,9 @@ namespace Octopus.Setup
         {
             try
             {
-                string executable = Path.Combine(
+                string dossier = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OCTOPUS", "bin");
-                Directory.CreateDirectory(executable);
+                Directory.CreateDirectory(dossier);
 
                 var assemblage = Assembly.GetExecutingAssembly();
                 using (Stream source = assemblage.GetManifestResourceStream("octopus-services.exe"))
@@ -479,12 +479,12 @@ namespace Octopus.Setup
                         _dire("[ !! ] Services Manager absent de cet installeur.");
                         return;
                     }
-                    using (FileStream sortie = File.Create(Path.Combine(executable, "OctopusServices.exe")))
+                    using (FileStream sortie = File.Create(Path.Combine(dossier, "OctopusServices.exe")))
                     {
                         source.CopyTo(sortie);
                     }
                 }
-                _dire("[ OK ] Services Manager depose dans " + executable);
+                _dire("[ OK ] Services Manager depose dans " + dossier);
             }
             catch (Exception e)
             {
