@@ -317,10 +317,9 @@ namespace Octopus.Setup
                         : "Control Plane injoignable (" + ex.Status + ") — saisissez le site a la main.";
                 }
                 catch (Exception) { echec = "Control Plane injoignable — saisissez le site a la main."; }
-                // Copies into fresh locals captured by the UI delegate; BeginInvoke throws if the
-                // window is already closed or has no handle, which the catch below absorbs.
-                string texte = corps, refus = echec;
-                try { BeginInvoke(new MethodInvoker(delegate { Appliquer(identifiant, texte, refus); })); }
+                // BeginInvoke throws if the window is already closed or has no handle, which the
+                // catch below absorbs.
+                try { BeginInvoke(new MethodInvoker(delegate { Appliquer(identifiant, corps, echec); })); }
                 catch (Exception) { /* fenêtre fermée pendant l'interrogation */ }
             })
             { IsBackground = true }.Start();
@@ -558,8 +557,7 @@ namespace Octopus.Setup
                 int code;
                 try
                 {
-                    Installeur i = new Installeur(_r, Dire, Avancer);
-                    code = i.Executer();
+                    code = new Installeur(_r, Dire, Avancer).Executer();
                 }
                 catch (Exception ex)
                 {

@@ -441,8 +441,7 @@ namespace Octopus.Setup
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OCTOPUS", "bin");
                 Directory.CreateDirectory(dossier);
 
-                var assemblage = Assembly.GetExecutingAssembly();
-                using (Stream source = assemblage.GetManifestResourceStream("octopus-uninstall.exe"))
+                using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("octopus-uninstall.exe"))
                 {
                     if (source == null)
                     {
@@ -471,8 +470,7 @@ namespace Octopus.Setup
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OCTOPUS", "bin");
                 Directory.CreateDirectory(dossier);
 
-                var assemblage = Assembly.GetExecutingAssembly();
-                using (Stream source = assemblage.GetManifestResourceStream("octopus-services.exe"))
+                using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("octopus-services.exe"))
                 {
                     if (source == null)
                     {

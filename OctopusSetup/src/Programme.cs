@@ -195,8 +195,7 @@ namespace Octopus.Setup
                 AttachConsole(-1);
                 // The reader itself never emits a BOM. A BOM sent by the caller, for example by a
                 // PowerShell pipe, is stripped in Ligne.
-                var entree = new StreamReader(Console.OpenStandardInput(), new System.Text.UTF8Encoding(false));
-                using (entree)
+                using (var entree = new StreamReader(Console.OpenStandardInput(), new System.Text.UTF8Encoding(false)))
                 {
                     //  Ordre imposé par la procédure : mot de passe de la base en
                     //  premier, administrateur en dernier. Un drapeau isolé ne consomme
@@ -245,8 +244,7 @@ namespace Octopus.Setup
                     throw new InvalidOperationException("L'administrateur a besoin d'un mot de passe : troisieme ligne de /passwords-stdin, ou /adminpassword.");
                 }
                 // Progress reports are discarded in silent mode; only the text messages are shown.
-                var installeur = new Installeur(r, echo, delegate (int n) { });
-                return installeur.Executer();
+                return new Installeur(r, echo, delegate (int n) { }).Executer();
             }
             catch (Exception ex)
             {
